@@ -18,6 +18,9 @@ public class SizerForm : Form {
 	[DllImport("user32.dll")]
 	private static extern bool IsWindow(IntPtr h);
 
+	[DllImport("user32.dll")]
+	private static extern IntPtr FindWindow(string cls, string title);
+
 	private const uint SWP_NOSENDCHANGING = 0x0400;
 	private const uint SWP_NOZORDER = 0x0004;
 	private const uint SWP_NOACTIVATE = 0x0010;
@@ -33,6 +36,11 @@ public class SizerForm : Form {
 		foreach (Process p in Process.GetProcessesByName("RobloxPlayerBeta")) {
 			if (p.MainWindowHandle != IntPtr.Zero) {
 				return p.MainWindowHandle;
+			}
+			// Where the process has no main window handle (as under Mono), its window is found by title.
+			IntPtr w = FindWindow(null, "Roblox");
+			if (w != IntPtr.Zero) {
+				return w;
 			}
 		}
 		return IntPtr.Zero;
@@ -244,10 +252,12 @@ public class SizerForm : Form {
 				want = Math.Max(200, dragStart.Width - (dragStart.Width - cur.Width) * k);
 			}
 			if (Math.Abs(want - cur.Width) > 2 || !keep.Checked) {
+				// Taken before the fit: afterwards cur is the new size and no longer tells a multiplied shrink.
+				bool shrunk = k > 1 && want != cur.Width;
 				SyncSlider(want);
 				Fit(h, TargetWidth, TargetHeight);
 				cur = SizeOf(h);
-				status.Text = (k > 1 && want != cur.Width ? "Уменьшено ×" + k + ": " : "Размер: ") + cur.Width + "x" + cur.Height;
+				status.Text = (shrunk ? "Уменьшено ×" + k + ": " : "Размер: ") + cur.Width + "x" + cur.Height;
 			} else {
 				SyncSlider(cur.Width);
 				status.Text = "Размер: " + cur.Width + "x" + cur.Height;
