@@ -41,7 +41,7 @@ int GetWindowRect(Window h, RECT *r) {
 }
 
 int SetWindowPos(Window h, Window after, int x, int y, int cx, int cy, unsigned flags) {
-	if (!IsWindow(h)) return 0;
+	if (!display()) return 0;
 	failed = 0;
 	XMoveResizeWindow(dpy, h, x, y, cx, cy);
 	/* Waiting for the server lets a GetWindowRect right after see the new size. */
