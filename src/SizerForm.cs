@@ -34,8 +34,11 @@ public class SizerForm : Form {
 	/// </summary>
 	private static IntPtr FindRoblox() {
 		foreach (Process p in Process.GetProcessesByName("RobloxPlayerBeta")) {
-			if (p.MainWindowHandle != IntPtr.Zero) {
-				return p.MainWindowHandle;
+			IntPtr m = p.MainWindowHandle;
+			// The timers look up every 30 and 60 ms, so each Process is let go at once.
+			p.Dispose();
+			if (m != IntPtr.Zero) {
+				return m;
 			}
 			// Where the process has no main window handle (as under Mono), its window is found by title.
 			IntPtr w = FindWindow(null, "Roblox");
@@ -208,6 +211,14 @@ public class SizerForm : Form {
 		syncing = false;
 	}
 
+	/// <summary>
+	/// Whether the point lies on the tool's own windows: this form, its tray menu or the grip.
+	/// </summary>
+	private bool IsOwn(Point p) {
+		return (Visible && Bounds.Contains(p)) || grip.Bounds.Contains(p)
+			|| (tray.ContextMenuStrip.Visible && tray.ContextMenuStrip.Bounds.Contains(p));
+	}
+
 	private void Tick() {
 		IntPtr h = FindRoblox();
 		// Clearing the state means a restarted client gets its own original size.
@@ -228,9 +239,10 @@ public class SizerForm : Form {
 		}
 
 		// A drag is taken to be any time the left button is held down; the window is only observed
-		// until release.
+		// until release. A press on the tool's own windows (the slider, Сброс, the grip) has set the
+		// size itself, so its shrink is not multiplied again.
 		bool drag = (GetAsyncKeyState(VK_LBUTTON) & 0x8000) != 0;
-		if (drag && !wasDragging) {
+		if (drag && !wasDragging && !IsOwn(Cursor.Position)) {
 			dragStart = cur;
 		}
 		wasDragging = drag;
@@ -323,9 +335,11 @@ public class SizerForm : Form {
 			status.Text = "Roblox не запущен";
 			return;
 		}
-		// If Apply runs before Tick has seen the window, this records a size for Reset.
+		// If Apply runs before Tick has seen the window, this records a size for Reset, and the
+		// window counts as seen so that Tick does not record the applied size over it.
 		if (tracked == IntPtr.Zero) {
 			original = SizeOf(h);
+			tracked = h;
 		}
 		if (grip != null) {
 			// The handle only picks up the factor setting when Apply runs.

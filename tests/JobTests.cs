@@ -93,8 +93,10 @@ public class JobTests {
 		Until(() => false, ms);
 	}
 
-	private static void Xdotool(string args) {
-		Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }).WaitForExit();
+	// Not waited for, the event comes while the form pumps, so the form's timer does not fire ahead of it.
+	private static void Xdotool(string args, bool wait = true) {
+		Process x = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false });
+		if (wait) x.WaitForExit();
 	}
 
 	// The left button held on the empty screen while the game window is resized from outside.
@@ -205,8 +207,10 @@ public class JobTests {
 			Until(() => Game().Width == 520);
 			Assert.Equal(new Rectangle(20, 20, 560 - 40, 358 - 40), Game());
 			Assert.Equal(520, Find<TrackBar>(f).Value);
+			// Let go, the grip's shrink is not taken for a window drag and multiplied again.
 			Xdotool("mouseup 1");
-			Pump(100);
+			Pump(300);
+			Assert.Equal(520, Game().Width);
 		});
 	}
 
@@ -224,6 +228,15 @@ public class JobTests {
 			Resize(500, 320);
 			TrayItem(f, "Сброс").PerformClick();
 			Assert.Equal(new Size(800, 600), Game().Size);
+
+			// Pressed with the mouse from a larger size: the press is not a window drag whose shrink is multiplied.
+			Find<TrackBar>(f).Value = 1000;
+			Point p = Find<Button>(f, "Сброс").PointToScreen(new Point(45, 15));
+			Xdotool("mousemove " + p.X + " " + p.Y + " mousedown 1");
+			Pump(150);
+			Xdotool("mouseup 1", false);
+			Pump(300);
+			Assert.Equal(800, Game().Width);
 		});
 	}
 
