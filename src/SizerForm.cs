@@ -80,7 +80,7 @@ public class SizerForm : Form {
 			int k = 2;
 			// If parsing fails, TryParse leaves k at 0 and the clamp turns it into 1, so the
 			// result is always 1..4.
-			int.TryParse(System.Convert.ToString(factor.SelectedItem), out k);
+			int.TryParse(Convert.ToString(factor.SelectedItem), out k);
 			return Math.Max(1, Math.Min(4, k));
 		}
 	}
@@ -146,9 +146,9 @@ public class SizerForm : Form {
 		try {
 			if (File.Exists(icon)) tray.Icon = new Icon(icon);
 		} catch {
-			tray.Icon = System.Drawing.SystemIcons.Application;
+			tray.Icon = SystemIcons.Application;
 		}
-		if (tray.Icon == null) tray.Icon = System.Drawing.SystemIcons.Application;
+		if (tray.Icon == null) tray.Icon = SystemIcons.Application;
 		ContextMenuStrip menu = new ContextMenuStrip();
 		ToolStripItem open = menu.Items.Add("Открыть");
 		ToolStripItem resetItem = menu.Items.Add("Сброс");
@@ -160,7 +160,7 @@ public class SizerForm : Form {
 		// window again.
 		slider.ValueChanged += (o, e) => { if (!syncing) { UpdateText(); Apply(); } };
 		reset.Click += (o, e) => ResetAll();
-		hide.Click += (o, e) => this.Hide();
+		hide.Click += (o, e) => Hide();
 		exit.Click += (o, e) => { tray.Visible = false; Close(); };
 		open.Click += (o, e) => { Show(); Activate(); };
 		resetItem.Click += (o, e) => ResetAll();
@@ -170,7 +170,7 @@ public class SizerForm : Form {
 		timer.Tick += (o, e) => Tick();
 		timer.Start();
 
-		grip = new GripForm(FindRoblox, new Action<Size>(s => SyncSlider(s.Width)));
+		grip = new GripForm(FindRoblox, s => SyncSlider(s.Width));
 		grip.Location = new Point(100, 100);
 		grip.Show();
 
