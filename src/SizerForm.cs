@@ -77,7 +77,7 @@ public class SizerForm : Form {
 	private int DragFactor {
 		get {
 			if (!amplify.Checked) return 1;
-			int k = 2;
+			int k;
 			// If parsing fails, TryParse leaves k at 0 and the clamp turns it into 1, so the
 			// result is always 1..4.
 			int.TryParse(Convert.ToString(factor.SelectedItem), out k);
