@@ -89,7 +89,7 @@ public class GripForm : Form {
 		Point cur = Cursor.Position;
 		// With factor 2, moving the cursor 30 px left gives dx = -60, so the width shrinks by 60.
 		int dx = (cur.X - startCursor.X) * factor;
-		int dy = (Cursor.Position.Y - startCursor.Y) * factor;
+		int dy = (cur.Y - startCursor.Y) * factor;
 		// Floors of 240x150 stop the window from collapsing.
 		int w = Math.Max(240, startSize.Width + dx);
 		int hh = Math.Max(150, startSize.Height + dy);
