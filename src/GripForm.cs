@@ -96,7 +96,7 @@ public class GripForm : Form {
 		RECT r;
 		GetWindowRect(h, out r);
 		// Same flag set as SizerForm.Fit: the position is kept and only the size changes.
-		SetWindowPos(h, IntPtr.Zero, r.L, r.T, w, hh, 0x0400 | 0x0004 | 0x0010);
+		SetWindowPos(h, IntPtr.Zero, r.L, r.T, w, hh, SizerForm.SWP_NOSENDCHANGING | SizerForm.SWP_NOZORDER | SizerForm.SWP_NOACTIVATE);
 		if (onResize != null) {
 			onResize(new Size(w, hh));
 		}

@@ -21,9 +21,9 @@ public class SizerForm : Form {
 	[DllImport("user32.dll")]
 	private static extern IntPtr FindWindow(string cls, string title);
 
-	private const uint SWP_NOSENDCHANGING = 0x0400;
-	private const uint SWP_NOZORDER = 0x0004;
-	private const uint SWP_NOACTIVATE = 0x0010;
+	internal const uint SWP_NOSENDCHANGING = 0x0400;
+	internal const uint SWP_NOZORDER = 0x0004;
+	internal const uint SWP_NOACTIVATE = 0x0010;
 	private const int VK_LBUTTON = 0x01;
 
 	[StructLayout(LayoutKind.Sequential)]
